@@ -155,9 +155,12 @@ namespace EnrollmentClient
             wbRequest.ContentLength = dataBytes.Length;
             using (var stream = wbRequest.GetRequestStream()) { stream.Write(dataBytes, 0, dataBytes.Length); }
 
-            var response = (HttpWebResponse)wbRequest.GetResponse();
-            var streamResponse = response.GetResponseStream();
-            string responseData = (new StreamReader(streamResponse)).ReadToEnd();
+            string responseData;
+            using (var response = (HttpWebResponse)wbRequest.GetResponse())
+            {
+                var streamResponse = response.GetResponseStream();
+                responseData = (new StreamReader(streamResponse)).ReadToEnd();
+            }
 
             JavaScriptSerializer json_serializer = new JavaScriptSerializer();
             Dictionary<string, object> json_data;

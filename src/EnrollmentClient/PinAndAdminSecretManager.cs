@@ -75,7 +75,7 @@ namespace EnrollmentClient
 			Process process = new Process();
 			// Configure the process using the StartInfo properties.
 			String PathToScUtil = ConfigurationManager.AppSettings["InstallationPath"];
-			process.StartInfo.FileName = PathToScUtil + "\\scUtil.exe";
+			process.StartInfo.FileName = System.IO.Path.Combine(PathToScUtil, "scUtil.exe");
 			// Both values pass through quoteArgument, so secrets or PINs containing spaces or
 			// quotes reach the utility as single arguments.
 			process.StartInfo.Arguments = command + " " + quoteArgument(args[0]) + " " + quoteArgument(args[1]);
