@@ -7,8 +7,9 @@ namespace EnrollmentClient.Tests
 {
 	/// <summary>
 	/// Drives the card through PinAndAdminSecretManager and ManageKeyCert in this process, on the
-	/// card stand-in; SMARTCARD_DIR is process-wide, so these tests share one class and run in turn.
+	/// card stand-in; SMARTCARD_DIR and XDG_CONFIG_HOME are process-wide, so these tests run in turn.
 	/// </summary>
+	[Collection("PKI")]
 	public class CardTests
 	{
 		const string Secret = "0123456789ABCDEF0123456789ABCDEF0123456789ABCDEF";
@@ -44,10 +45,10 @@ namespace EnrollmentClient.Tests
 		[Fact]
 		public void ImportsACertificateAndWipesTheCard()
 		{
-			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Helpers.MakeStore());
-			string p12 = Path.Combine(card, "..", Guid.NewGuid().ToString("N") + ".p12");
-			Helpers.Run("makecert", "-n CN=Carol -p12 " + p12 + " secret");
-			var cert = new X509Certificate2(p12, "secret", X509KeyStorageFlags.Exportable);
+			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Helpers.MakeStore(ProgramTests.Operator));
+			var pki = new CRMPRequest();
+			pki.Initialize();
+			X509Certificate2 cert = pki.enroll_p12("Carol", "carol@example.org");
 			File.WriteAllText(Path.Combine(card, "pin"), "1234");
 
 			Assert.True(ManageKeyCert.ImportX509CertificateWithKeyIntoSmartCard(cert, "1234"));

@@ -18,10 +18,16 @@ namespace EnrollmentClient.Tests
 		}
 	}
 
-	/// <summary>Runs the built program as an operator does, each test with its own card folder and Mono store.</summary>
-	public class ProgramTests : IClassFixture<PkiFixture>
+	[CollectionDefinition("PKI")]
+	public class PkiCollection : ICollectionFixture<PkiFixture>
 	{
-		const string Operator = "-n \"CN=Enrollment Operator\"";
+	}
+
+	/// <summary>Runs the built program as an operator does, each test with its own card folder and Mono store.</summary>
+	[Collection("PKI")]
+	public class ProgramTests
+	{
+		public const string Operator = "-n \"CN=Enrollment Operator\"";
 
 		static string Program(string arguments, string card = null, string store = null, string input = "", StringWriter stderr = null)
 		{
