@@ -155,6 +155,11 @@ int CryptSetProvParam(handle *provider, uint32_t param, const char *data, uint32
 	return pin_verified ? 1 : fail(SCARD_W_WRONG_CHV);
 }
 
+static int is_container(const struct dirent *entry)
+{
+	return entry->d_type == DT_DIR && entry->d_name[0] != '.';
+}
+
 int CryptGetProvParam(handle *provider, uint32_t param, char *data, uint32_t *length, uint32_t flags)
 {
 	if (param != PP_ENUMCONTAINERS)
@@ -168,29 +173,22 @@ int CryptGetProvParam(handle *provider, uint32_t param, char *data, uint32_t *le
 	}
 	if (flags & CRYPT_FIRST)
 		provider->next = 0;
-	DIR *dir = opendir(provider->path);
-	struct dirent *entry;
-	int index = 0;
-	while (dir && (entry = readdir(dir)))
-	{
-		if (entry->d_type != DT_DIR || entry->d_name[0] == '.' || index++ < provider->next)
-			continue;
-		uint32_t needed = strlen(entry->d_name) + 1;
-		if (needed > *length)
-		{
-			*length = needed;
-			closedir(dir);
-			return fail(ERROR_MORE_DATA);
-		}
-		memcpy(data, entry->d_name, needed);
-		*length = needed;
-		provider->next++;
-		closedir(dir);
-		return 1;
-	}
-	if (dir)
-		closedir(dir);
-	return fail(ERROR_NO_MORE_ITEMS);
+	/* Like a card's own directory, the containers come in one fixed order: by name. */
+	struct dirent **entries;
+	int count = scandir(provider->path, &entries, is_container, alphasort);
+	int found = provider->next < count;
+	uint32_t needed = found ? strlen(entries[provider->next]->d_name) + 1 : 0;
+	int fits = needed <= *length;
+	if (found && fits)
+		memcpy(data, entries[provider->next++]->d_name, needed);
+	for (int i = 0; i < count; i++)
+		free(entries[i]);
+	if (count >= 0)
+		free(entries);
+	if (!found)
+		return fail(ERROR_NO_MORE_ITEMS);
+	*length = needed;
+	return fits ? 1 : fail(ERROR_MORE_DATA);
 }
 
 int CryptImportKey(handle *provider, const unsigned char *data, uint32_t length, void *publicKey, uint32_t flags, handle **key)

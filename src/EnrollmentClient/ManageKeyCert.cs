@@ -210,15 +210,17 @@ namespace EnrollmentClient
             RSACryptoServiceProvider prov = (RSACryptoServiceProvider)cert.PrivateKey;
             byte[] privateKey = prov.ExportCspBlob(includePrivateParameters: true);
             byte[] publicKey = cert.RawData;
+            IntPtr hPinProv = IntPtr.Zero;
             IntPtr hCryptProv = IntPtr.Zero;
             CryptAcquireContext(
-                    out hCryptProv,
+                    out hPinProv,
                     null,
                     szMSBaseCsp,
                     ProviderType.PROV_RSA_FULL,
                     ContextFlags.CRYPT_DEFAULT_CONTAINER_OPTIONAL
             );
-            if (!CryptSetProvParam(hCryptProv, (uint)PP_KEYEXCHANGE_PIN, Encoding.ASCII.GetBytes(pin), 0)) {
+            if (!CryptSetProvParam(hPinProv, (uint)PP_KEYEXCHANGE_PIN, Encoding.ASCII.GetBytes(pin + "\0"), 0)) {
+                CryptReleaseContext(hPinProv, 0);
                 return false;
             }
 
@@ -248,12 +250,18 @@ namespace EnrollmentClient
                     {
                         // Error code in GetLastError();
                         CryptDestroyKey(hPubKey);
+                        CryptReleaseContext(hCryptProv, 0);
+                        CryptReleaseContext(hPinProv, 0);
                         return false;
                     }
                     CryptDestroyKey(hPubKey);
+                    CryptReleaseContext(hCryptProv, 0);
+                    CryptReleaseContext(hPinProv, 0);
                     return true;
                 }
+                CryptReleaseContext(hCryptProv, 0);
             }
+            CryptReleaseContext(hPinProv, 0);
             return false;
         }
         
@@ -298,14 +306,15 @@ namespace EnrollmentClient
                 if (!CryptSetProvParam(
                         hProv,
                         ManageKeyCert.PP_KEYEXCHANGE_PIN,
-                        Encoding.ASCII.GetBytes(pin),
+                        Encoding.ASCII.GetBytes(pin + "\0"),
                         0
                 ))
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
+                // With CRYPT_DELETEKEYSET the returned handle is undefined and is not released.
                 if (!ManageKeyCert.CryptAcquireContext(
-                    out hProv,
+                    out _,
                     containerName,
                     ManageKeyCert.szMSBaseCsp,
                     ManageKeyCert.ProviderType.PROV_RSA_FULL,
@@ -341,10 +350,11 @@ namespace EnrollmentClient
         {
             List<string> containers = new List<string>();
             IntPtr hProv = IntPtr.Zero;
+            IntPtr hPinProv = IntPtr.Zero;
             try
             {
                 ManageKeyCert.CryptAcquireContext(
-                    out hProv,
+                    out hPinProv,
                     null,
                     ManageKeyCert.szMSBaseCsp,
                     ManageKeyCert.ProviderType.PROV_RSA_FULL,
@@ -352,9 +362,9 @@ namespace EnrollmentClient
                 );
 
                 if (!CryptSetProvParam(
-                        hProv,
+                        hPinProv,
                         ManageKeyCert.PP_KEYEXCHANGE_PIN,
-                        Encoding.ASCII.GetBytes(pin),
+                        Encoding.ASCII.GetBytes(pin + "\0"),
                         0
                 ))
                 {
@@ -390,6 +400,7 @@ namespace EnrollmentClient
 
                 // Buffer to hold container name
                 StringBuilder sb;
+                uint dwBufferLen = pdwDataLen;
                 for (sb = new StringBuilder((int)pdwDataLen + 1), dwFlags = CRYPT_FIRST;
                     CryptGetProvParam(
                         hProv,
@@ -399,7 +410,7 @@ namespace EnrollmentClient
                         dwFlags         // for the first key container 
                                         // CryptGetProvParam sets this to the container name buffer size
                     );
-                    dwFlags = CRYPT_NEXT)
+                    dwFlags = CRYPT_NEXT, pdwDataLen = dwBufferLen)
                 {
                     containers.Add(sb.ToString());
                 }
@@ -418,8 +429,10 @@ namespace EnrollmentClient
                     }
                     hProv = IntPtr.Zero;
                 }
+                ManageKeyCert.CryptReleaseContext(hPinProv, 0);
             }  catch (Exception e)
             {
+                ManageKeyCert.CryptReleaseContext(hPinProv, 0);
                 if (hProv != IntPtr.Zero)
                 {
                     if (!ManageKeyCert.CryptReleaseContext(hProv, 0))

@@ -72,7 +72,7 @@ namespace EnrollmentClient
 
 		private string executeSCUtil(string command, string[] args /* admin secret, then pin or newAdminSecret */)
 		{
-			Process process = new Process();
+			using Process process = new Process();
 			// Configure the process using the StartInfo properties.
 			String PathToScUtil = ConfigurationManager.AppSettings["InstallationPath"];
 			process.StartInfo.FileName = System.IO.Path.Combine(PathToScUtil, "scUtil.exe");

@@ -56,6 +56,8 @@ namespace EnrollmentClient.Tests
 			Assert.Equal(cert.RawData, File.ReadAllBytes(Path.Combine(container, "cert")));
 			Assert.False(ManageKeyCert.ImportX509CertificateWithKeyIntoSmartCard(cert, "4321"));
 			Assert.Single(Directory.GetDirectories(card));
+			// A container whose name is shorter than the next one's, listed first.
+			Directory.CreateDirectory(Path.Combine(card, "0"));
 
 			Assert.True(ManageKeyCert.WipeCard("1234"));
 			Assert.Empty(Directory.GetDirectories(card));
