@@ -58,7 +58,7 @@ namespace EnrollmentClient
             while (enumerator.MoveNext())
             {
                 X509Certificate2 cert = enumerator.Current;
-                if (cert.SubjectName.Name.ToString().ToLower().Equals(dn.ToLower()))
+                if (cert.SubjectName.Name.ToLower().Equals(dn.ToLower()))
                 {
                     clientCert = cert;
                 }

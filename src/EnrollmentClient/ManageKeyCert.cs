@@ -219,7 +219,7 @@ namespace EnrollmentClient
                     ProviderType.PROV_RSA_FULL,
                     ContextFlags.CRYPT_DEFAULT_CONTAINER_OPTIONAL
             );
-            if (!CryptSetProvParam(hPinProv, (uint)PP_KEYEXCHANGE_PIN, Encoding.ASCII.GetBytes(pin + "\0"), 0)) {
+            if (!CryptSetProvParam(hPinProv, PP_KEYEXCHANGE_PIN, Encoding.ASCII.GetBytes(pin + "\0"), 0)) {
                 CryptReleaseContext(hPinProv, 0);
                 return false;
             }
@@ -272,7 +272,7 @@ namespace EnrollmentClient
                 X509Store x5store = new X509Store(StoreName.My);
                 x5store.Open(OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
                 List<string> keyContainers = GetKeyContainers(pin);
-                if (keyContainers.ToArray().Length == 0)
+                if (keyContainers.Count == 0)
                 {
                     return false;
                 }

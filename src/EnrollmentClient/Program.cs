@@ -94,7 +94,7 @@ namespace EnrollmentClient
 				{
 					X509Certificate2 cert = pm.selectClientCert();
 					if (cert != null)
-						Console.Out.Write(cert.SubjectName.Name.ToString());
+						Console.Out.Write(cert.SubjectName.Name);
 				}
 				catch (Exception e)
 				{
@@ -114,14 +114,14 @@ namespace EnrollmentClient
 
 			lRetCode = ModWinsCard.SCardListReaders(hContext, null, mszReaders, ref pcchReaders);
 			string[] readers = MultiStringToArray(mszReaders);
-			if (readers.ToArray().Length == 0)
+			if (readers.Length == 0)
 			{
 				// unchecked lets the constant, which exceeds int.MaxValue, be cast to int.
 				Console.Out.Write(ModWinsCard.GetScardErrMsg(unchecked((int)0x8010002E)));
 				return;
 			}
 
-			foreach (string reader in readers.ToArray())
+			foreach (string reader in readers)
 			{
 				Console.Out.Write("Reader: " + reader + "\n");
 				int dwAP = 0;
