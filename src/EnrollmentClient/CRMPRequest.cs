@@ -108,8 +108,7 @@ namespace EnrollmentClient
             cert = Regex.Replace(cert, "\r\n", "", RegexOptions.Multiline);
             cert = Regex.Replace(cert, "\n", "", RegexOptions.Multiline);
             var certBytes = Encoding.ASCII.GetBytes(cert);
-            X509Certificate2 x509cert = new X509Certificate2(certBytes);
-            return x509cert;
+            return new X509Certificate2(certBytes);
         }
         public X509Certificate2 enroll_p12(string cn, string mail = null)
         {
@@ -129,18 +128,16 @@ namespace EnrollmentClient
             string p12 = (string)response["pkcs12"];
             string p12pw = (string)response["password"];
 
-            X509Certificate2 x509cert = new X509Certificate2(
+            return new X509Certificate2(
                 Convert.FromBase64String(p12),
                 p12pw,
                 X509KeyStorageFlags.Exportable
             );
-            return x509cert;
         }
 
         public string getAdminSecret()
         {
-            string secret = (string)_makeRequest("action=scsecret")["secret"];
-            return secret;
+            return (string)_makeRequest("action=scsecret")["secret"];
         }
 
         private Dictionary<string, object> _makeRequest(string data)
@@ -163,8 +160,7 @@ namespace EnrollmentClient
             }
 
             JavaScriptSerializer json_serializer = new JavaScriptSerializer();
-            Dictionary<string, object> json_data;
-            json_data = json_serializer.DeserializeObject(responseData) as Dictionary<string, object>;
+            Dictionary<string, object> json_data = json_serializer.DeserializeObject(responseData) as Dictionary<string, object>;
 
             if ((string)json_data["status"] != "OK")
             {
