@@ -61,7 +61,7 @@ namespace EnrollmentClient
 			}
 			String pin = args[0];
             String CN = "";
-            String VPNAcct = "";
+            String mail = "";
 
             // The pattern requires one or more digits; the two command words are exempt.
             Regex regex = new Regex("^[0-9]+$");
@@ -82,17 +82,17 @@ namespace EnrollmentClient
 					return;
 				}
 				CN = args[1];
-				VPNAcct = args[2];
+				mail = args[2];
 			}
 
 			// Get reader and connect so the card can be formatted and enrolled.
-			CRMPRequest pm = new CRMPRequest();
+			CRMPRequest pki = new CRMPRequest();
 
 			if (pin.Equals("selectCert"))
 			{
 				try
 				{
-					X509Certificate2 cert = pm.selectClientCert();
+					X509Certificate2 cert = pki.selectClientCert();
 					if (cert != null)
 						Console.Out.Write(cert.SubjectName.Name);
 				}
@@ -142,7 +142,7 @@ namespace EnrollmentClient
 					string server = null;
 					try
 					{
-						server = pm.Initialize();
+						server = pki.Initialize();
 					}
 					catch (Exception e)
 					{
@@ -155,7 +155,7 @@ namespace EnrollmentClient
 					string secret = null;
 					try
 					{
-						secret = pm.getAdminSecret();
+						secret = pki.getAdminSecret();
 					}
 					catch (Exception e)
 					{
@@ -209,7 +209,7 @@ namespace EnrollmentClient
 					X509Certificate2 cert = null;
 					try
 					{
-						cert = pm.enroll_p12(CN, VPNAcct);
+						cert = pki.enroll_p12(CN, mail);
 					}
 					catch (Exception e)
 					{
