@@ -72,7 +72,7 @@ namespace EnrollmentClient
 
         public X509Certificate2 enroll(string csr, string cn = null, string mail = null)
         {
-            string cp = ConfigurationManager.AppSettings.Get("DefaultCertificateProfile");
+            string profile = ConfigurationManager.AppSettings.Get("DefaultCertificateProfile");
             string defaultMail = ConfigurationManager.AppSettings.Get("DefaultMailAddress");
             if (mail == null)
             {
@@ -100,7 +100,7 @@ namespace EnrollmentClient
                 "action=enroll" +
                 "&cn=" + Uri.EscapeDataString(cn) +
                 "&email=" + Uri.EscapeDataString(mail) +
-                "&profile=" + cp +
+                "&profile=" + profile +
                 "&pkcs10=" + Uri.EscapeDataString(sb_csr.ToString())
             )["certificate"];
             cert = Regex.Replace(cert, "-----BEGIN CERTIFICATE-----\r\n", "");
@@ -112,7 +112,7 @@ namespace EnrollmentClient
         }
         public X509Certificate2 enroll_p12(string cn, string mail = null)
         {
-            string cp = ConfigurationManager.AppSettings.Get("DefaultCertificateProfile");
+            string profile = ConfigurationManager.AppSettings.Get("DefaultCertificateProfile");
             string defaultMail = ConfigurationManager.AppSettings.Get("DefaultMailAddress");
             if (mail == null)
             {
@@ -123,7 +123,7 @@ namespace EnrollmentClient
                 "action=enroll" +
                 "&cn=" + Uri.EscapeDataString(cn) +
                 "&email=" + Uri.EscapeDataString(mail) +
-                "&profile=" + cp
+                "&profile=" + profile
             );
             string p12 = (string)response["pkcs12"];
             string p12pw = (string)response["password"];

@@ -209,7 +209,7 @@ namespace EnrollmentClient
             }
             RSACryptoServiceProvider prov = (RSACryptoServiceProvider)cert.PrivateKey;
             byte[] privateKey = prov.ExportCspBlob(includePrivateParameters: true);
-            byte[] publicKey = cert.RawData;
+            byte[] rawCertificate = cert.RawData;
             IntPtr hPinProv = IntPtr.Zero;
             IntPtr hCryptProv = IntPtr.Zero;
             CryptAcquireContext(
@@ -232,29 +232,29 @@ namespace EnrollmentClient
                     ManageKeyCert.ContextFlags.CRYPT_NEWKEYSET
                 ))
             {
-                IntPtr hPubKey = System.IntPtr.Zero;
+                IntPtr hKey = System.IntPtr.Zero;
                 if (CryptImportKey(
                     hCryptProv,
                     privateKey,
                     (uint)(privateKey.Length),
                     System.IntPtr.Zero,
                     0,
-                    ref hPubKey
+                    ref hKey
                     ))
                 {
                     if (!CryptSetKeyParam(
-                        hPubKey,
+                        hKey,
                         KeyParameter.KP_CERTIFICATE,
-                        publicKey,
+                        rawCertificate,
                         0))
                     {
                         // Error code in GetLastError();
-                        CryptDestroyKey(hPubKey);
+                        CryptDestroyKey(hKey);
                         CryptReleaseContext(hCryptProv, 0);
                         CryptReleaseContext(hPinProv, 0);
                         return false;
                     }
-                    CryptDestroyKey(hPubKey);
+                    CryptDestroyKey(hKey);
                     CryptReleaseContext(hCryptProv, 0);
                     CryptReleaseContext(hPinProv, 0);
                     return true;
